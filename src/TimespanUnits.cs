@@ -1,9 +1,9 @@
 namespace Intel.Management.PSModule {
     /// <summary>
-    /// Casing differs between members; names are used as they appear.
+    /// Units of a TimespanSetting: SECONDS, or minutes.
     /// </summary>
     internal enum TimespanUnits {
-        Seconds,
+        SECONDS,
         minutes
     }
 }
