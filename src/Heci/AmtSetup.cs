@@ -200,7 +200,7 @@ namespace Intel.Management.PSModule.Heci
         public string PasswordHash
         {
             get { return _passwordHash; }
-            set { _passwordHash = null; }
+            set { _passwordHash = value; }
         }
 
         public void SetPassword(string password)
@@ -210,7 +210,7 @@ namespace Intel.Management.PSModule.Heci
 
             // The realm comes from the device's AMT_GeneralSettings, and the user name is fixed to
             // "admin".
-            IManagedInstance genInst = _conn.NewInstance("SELECT * FROM AMT_GeneralSettings");
+            IManagedInstance genInst = _conn.NewReference("SELECT * FROM AMT_GeneralSettings").Get();
             string realm = genInst.GetProperty("DigestRealm").ToString();
             SetPassword("admin", password, realm);
         }
@@ -400,6 +400,8 @@ namespace Intel.Management.PSModule.Heci
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xmlString);
+            _mcNonce = Convert.FromBase64String(doc.SelectSingleNode("/AmtSetupParameters/McNonce").InnerText);
+            _configNonce = Convert.FromBase64String(doc.SelectSingleNode("/AmtSetupParameters/ConfigNonce").InnerText);
         }
 
         /// <summary>
@@ -424,7 +426,7 @@ namespace Intel.Management.PSModule.Heci
 
         public void SignData(byte[] data)
         {
-            RSACryptoServiceProvider privKey = null;
+            RSA key = null;
             X509Certificate2Enumerator enumerator = _chain.GetEnumerator();
             // There is no break, so if several certificates have a private key, the last one found
             // is used.
@@ -433,15 +435,15 @@ namespace Intel.Management.PSModule.Heci
                 X509Certificate2 cert = enumerator.Current;
                 if (cert.HasPrivateKey)
                 {
-                    privKey = cert.PrivateKey as RSACryptoServiceProvider;
+                    key = cert.GetRSAPrivateKey();
                 }
             }
-            if (privKey == null)
+            if (key == null)
                 throw new DriveException("Private key not found in certifcate chain");
             // Exporting with private parameters requires an exportable key (see ImportKey). The
             // key is then loaded into a provider created here, and that provider does the signing.
-            RSAParameters parameters = privKey.ExportParameters(true);
-            privKey = new RSACryptoServiceProvider();
+            RSAParameters parameters = key.ExportParameters(true);
+            RSACryptoServiceProvider privKey = new RSACryptoServiceProvider();
             privKey.ImportParameters(parameters);
 
             // RSA signature over SHA-256, checked at once with the same key; a failed check throws
