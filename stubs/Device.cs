@@ -121,6 +121,7 @@ namespace Intel.Management.Wsman
         private static Dictionary<string, Device> _devices = new Dictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
         private static JsonDocument _seed;
 
+        private string _address;
         private List<CimInstance> _instances;
         private List<DeviceService> _services;
 
@@ -181,6 +182,7 @@ namespace Intel.Management.Wsman
                 if (!_devices.TryGetValue(address ?? string.Empty, out device))
                 {
                     device = new Device();
+                    device._address = address;
                     _devices[address ?? string.Empty] = device;
                 }
                 return device;
@@ -203,6 +205,14 @@ namespace Intel.Management.Wsman
             if (className.StartsWith("AMT_")) return "http://intel.com/wbem/wscim/1/amt-schema/1/" + className;
             if (className.StartsWith("IPS_")) return "http://intel.com/wbem/wscim/1/ips-schema/1/" + className;
             return "http://schemas.dmtf.org/wbem/wscim/1/cim-schema/2/" + className;
+        }
+
+        /// <summary>
+        /// The address the device answers at; a service's output references connect to it.
+        /// </summary>
+        public string Address
+        {
+            get { return _address; }
         }
 
         public List<CimInstance> FindAll(string className)

@@ -59,15 +59,67 @@ namespace Intel.Management.PSModule.Amt
         }
     }
 
-    // PLACEHOLDER: to be written by the TLS work.
+    /// <summary>
+    /// What Get-Item and Get-ChildItem show for a certificate entry; Value is the DeviceCertificate.
+    /// </summary>
     public class CertificateItem
     {
-        public CertificateItem(DeviceCertificate cert) { }
+        private DeviceCertificate _cert;
+
+        #region Constructor
+        public CertificateItem(DeviceCertificate cert)
+        {
+            _cert = cert;
+        }
+        #endregion
+
+        public string Thumbprint
+        {
+            get { return _cert.Thumbprint; }
+        }
+
+        public string Subject
+        {
+            get { return _cert.ToString(); }
+        }
+
+        public string InstanceID
+        {
+            get { return _cert.InstanceID; }
+        }
+
+        public bool TrustedRootCertificate
+        {
+            get { return _cert.IsTrustedRootCertificate; }
+        }
+
+        public DeviceCertificate Value
+        {
+            get { return _cert; }
+        }
     }
 
+    /// <summary>
+    /// Converts RSA keys to and from the DER (PKCS#1) form the device takes and gives.
+    /// </summary>
     public static class KeyFormatter
     {
-        public static object GetRSAKey(byte[] der) { return null; }
-        public static byte[] EncodeKey(RSA key, bool includePrivate) { return null; }
+        /// <summary>
+        /// The public key a DER RSAPublicKey blob holds.
+        /// </summary>
+        public static RSA GetRSAKey(byte[] der)
+        {
+            RSA key = RSA.Create();
+            key.ImportRSAPublicKey(der, out int read);
+            return key;
+        }
+
+        /// <summary>
+        /// The DER of a key: RSAPrivateKey when includePrivate is set, else RSAPublicKey.
+        /// </summary>
+        public static byte[] EncodeKey(RSA key, bool includePrivate)
+        {
+            return includePrivate ? key.ExportRSAPrivateKey() : key.ExportRSAPublicKey();
+        }
     }
 }

@@ -436,9 +436,11 @@ namespace Intel.Management.PSModule.Amt
                 byte[] keyBlob = null;
                 // Only RSACryptoServiceProvider keys can be encoded here; a certificate with no
                 // private key, or with another key type, adds no key and raises no error.
-                if (cert.HasPrivateKey && ((cert.PrivateKey as RSACryptoServiceProvider) != null))
+                // Mended: cert.PrivateKey as RSACryptoServiceProvider is always null on .NET 10 under
+                // Linux, so no key was ever sent; GetRSAPrivateKey() gives any RSA key instead.
+                if (cert.HasPrivateKey && (cert.GetRSAPrivateKey() != null))
                 {
-                    keyBlob = KeyFormatter.EncodeKey(cert.PrivateKey as RSACryptoServiceProvider, true);
+                    keyBlob = KeyFormatter.EncodeKey(cert.GetRSAPrivateKey(), true);
                 }
                 if (keyBlob != null)
                 {
