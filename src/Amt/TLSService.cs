@@ -434,10 +434,8 @@ namespace Intel.Management.PSModule.Amt
             public static void AddCertificateKey(X509Certificate2 cert, IManagedReference refToService)
             {
                 byte[] keyBlob = null;
-                // Only RSACryptoServiceProvider keys can be encoded here; a certificate with no
-                // private key, or with another key type, adds no key and raises no error.
-                // Mended: cert.PrivateKey as RSACryptoServiceProvider is always null on .NET 10 under
-                // Linux, so no key was ever sent; GetRSAPrivateKey() gives any RSA key instead.
+                // Only RSA keys can be encoded here; a certificate with no private key, or with
+                // another key type, adds no key and raises no error.
                 if (cert.HasPrivateKey && (cert.GetRSAPrivateKey() != null))
                 {
                     keyBlob = KeyFormatter.EncodeKey(cert.GetRSAPrivateKey(), true);
