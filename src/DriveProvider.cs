@@ -154,7 +154,9 @@ namespace Intel.Management.PSModule
 
         public object GetContentReaderDynamicParameters(string path)
         {
-            DriveItem item = FindItem(path);
+            // Get-Content hands over the path as the user wrote it (drive-qualified or relative),
+            // not as a provider path, so it is resolved here when it names no item as it stands.
+            DriveItem item = FindItem(path) ?? FindItem(SessionState.Path.GetUnresolvedProviderPathFromPSPath(path));
             return item == null ? null : item.GetContentReaderDynamicParameters();
         }
 

@@ -391,9 +391,9 @@ namespace Intel.Management.PSModule.Amt
                 }
             }
             /// <summary>
-            /// This path is built from the current application's attributes, not from the block's
-            /// owner, and it puts the application before the vendor. That is the reverse of
-            /// Session.StoragePath.
+            /// Mended: built from the block's owner, vendor then application as in
+            /// Session.StoragePath (it used the current application, application first), so that
+            /// it can be given back as -StoragePath.
             /// </summary>
             public string StoragePath
             {
@@ -403,11 +403,11 @@ namespace Intel.Management.PSModule.Amt
                     string vendorName;
 
                     StringBuilder sb = new StringBuilder();
-                    _stgManager.GetApplicationAttributes(_stgManager.GetCurrentApplicationHandle(), out vendorName, out applicationName);
+                    _stgManager.GetApplicationAttributes(_owner, out vendorName, out applicationName);
                     sb.Append(".\\");
-                    sb.Append(StorageManager.EncodeName(applicationName));
-                    sb.Append("\\");
                     sb.Append(StorageManager.EncodeName(vendorName));
+                    sb.Append("\\");
+                    sb.Append(StorageManager.EncodeName(applicationName));
                     return sb.ToString();
                 }
             }
@@ -458,46 +458,24 @@ namespace Intel.Management.PSModule.Amt
                 }
             }
             /// <summary>
-            /// Returns the byte count before the first pair of consecutive zero bytes. For example,
-            /// with bytes 41 00 42 00 00 00 the loop breaks at index 4 with a count of 2, giving 3.
-            /// That odd length drops the final byte of the UTF-16 text. With no pair present, the
-            /// whole stream length is returned.
+            /// Mended: returns the byte count before the first zero UTF-16 unit, two zero bytes at
+            /// an even offset (it took any two zero bytes, even across two characters, and returned
+            /// one byte short). For example, bytes 41 00 00 01 00 00 give 4. With no zero unit
+            /// present, the whole stream length is returned.
             /// </summary>
             private int GetWideNullTerminatorLength()
             {
                 int len;
-                int nullTermLen = 0;
                 byte[] data = _stream.GetBuffer();
 
-                // The zero pair is not checked for 2-byte alignment, so a zero high byte followed
-                // by a zero low byte across two characters also ends the text.
-                for (len = 0; len < _stream.Length; len++)
+                for (len = 0; len + 1 < _stream.Length; len += 2)
                 {
-                    if (data[len] == 0)
-                    {
-                        nullTermLen++;
-                    }
-                    else
-                    {
-                        nullTermLen = 0;
-                    }
-
-                    if (nullTermLen > 1)    // 2 terminating nulls for unicode
+                    if (data[len] == 0 && data[len + 1] == 0)    // 2 terminating nulls for unicode
                     {
                         break;
                     }
-
                 }
-                // A single trailing zero does not count as a terminator, so the full length is
-                // kept.
-                if (nullTermLen < 2)
-                {
-                    nullTermLen = 0;
-                }
-
-                // After a break, len indexes the second zero. Subtracting 2 makes the result one
-                // byte short of the text length.
-                return len - nullTermLen;
+                return len;
             }
             /// <summary>
             /// Returns the index of the first zero byte, which is the text length for
@@ -710,8 +688,9 @@ namespace Intel.Management.PSModule.Amt
                 else if (_lineIndex < _stream.Length)
                 {
                     // GetBuffer may be longer than Length, but _lineIndex is bounded by Length
-                    // here.
-                    content.Add(new PSObject(_stream.GetBuffer()[_lineIndex]));
+                    // here. Mended: the byte is passed as an object, since PowerShell 7's
+                    // PSObject(int) constructor took it as a member capacity and dropped it.
+                    content.Add(new PSObject((object)_stream.GetBuffer()[_lineIndex]));
                 }
                 // The index advances even when nothing is added, so an empty list signals the end
                 // of the content.
@@ -800,9 +779,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.Ascii:
                         nextLine = System.Text.Encoding.ASCII.GetBytes(_params.Delimiter);
-                        foreach (PSObject psObj in content)
+                        foreach (object psObj in content)
                         {
-                            byte[] line = System.Text.Encoding.ASCII.GetBytes(psObj.BaseObject.ToString());
+                            byte[] line = System.Text.Encoding.ASCII.GetBytes(psObj.ToString());
                             _stream.Write(line, 0, line.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -811,9 +790,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.UTF7:
                         nextLine = System.Text.Encoding.UTF7.GetBytes(_params.Delimiter);
-                        foreach (PSObject psObj in content)
+                        foreach (object psObj in content)
                         {
-                            byte[] line = System.Text.Encoding.UTF7.GetBytes(psObj.BaseObject.ToString());
+                            byte[] line = System.Text.Encoding.UTF7.GetBytes(psObj.ToString());
                             _stream.Write(line, 0, line.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -822,9 +801,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.BigEndianUnicode:
                         nextLine = System.Text.Encoding.BigEndianUnicode.GetBytes(_params.Delimiter);
-                        foreach (PSObject psObj in content)
+                        foreach (object psObj in content)
                         {
-                            byte[] line = System.Text.Encoding.BigEndianUnicode.GetBytes(psObj.BaseObject.ToString());
+                            byte[] line = System.Text.Encoding.BigEndianUnicode.GetBytes(psObj.ToString());
                             _stream.Write(line, 0, line.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -834,8 +813,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.String:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
-                        // In this case each item must be a plain string, whereas the other text
-                        // cases take PSObjects and use BaseObject.
+                        // In this case each item must be a plain string. Mended: the other text
+                        // cases read each item as an object (they cast it to PSObject, which
+                        // PowerShell 7's plain strings are not).
                         foreach (String line in content)
                         {
                             byte[] lineData = System.Text.Encoding.Unicode.GetBytes(line);
@@ -848,9 +828,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.Unicode:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
-                        foreach (PSObject psObj in content)
+                        foreach (object psObj in content)
                         {
-                            byte[] line = System.Text.Encoding.Unicode.GetBytes(psObj.BaseObject.ToString());
+                            byte[] line = System.Text.Encoding.Unicode.GetBytes(psObj.ToString());
                             _stream.Write(line, 0, line.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -860,9 +840,9 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.UTF8:
                         nextLine = System.Text.Encoding.UTF8.GetBytes(_params.Delimiter);
-                        foreach (PSObject psObj in content)
+                        foreach (object psObj in content)
                         {
-                            byte[] line = System.Text.Encoding.UTF8.GetBytes(psObj.BaseObject.ToString());
+                            byte[] line = System.Text.Encoding.UTF8.GetBytes(psObj.ToString());
                             _stream.Write(line, 0, line.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -1011,15 +991,17 @@ namespace Intel.Management.PSModule.Amt
             {
                 // Force only changes the order of removal from the drive and unregistration.
                 // Without Force, a failed unregistration throws before the item is removed.
+                // Mended: the session is removed from _parent, the container that lists it, not
+                // from its own manager, which never listed it.
                 if (provider != null && provider.Force.IsPresent)
                 {
-                    _stgManager.RemoveChildItem(this);
+                    _parent.RemoveChildItem(this);
                     _stgManager.UnregisterApplication();
                 }
                 else
                 {
                     _stgManager.UnregisterApplication();
-                    _stgManager.RemoveChildItem(this);
+                    _parent.RemoveChildItem(this);
                 }
             }
             public override object GetContentWriterDynamicParameters()
@@ -1170,9 +1152,10 @@ namespace Intel.Management.PSModule.Amt
 
                         if (ownerHandle == _stgManager.GetCurrentApplicationHandle())
                         {
-                            // The loop stops at the current application, so only applications
-                            // listed before it have their blocks loaded.
-                            break;
+                            // Mended: the current application's own blocks are already loaded, so
+                            // it is skipped; the loop used to stop here and miss the applications
+                            // listed after it.
+                            continue;
                         }
                         LoadBocks(ownerHandle, tempItems);
                     }
