@@ -391,9 +391,8 @@ namespace Intel.Management.PSModule.Amt
                 }
             }
             /// <summary>
-            /// Mended: built from the block's owner, vendor then application as in
-            /// Session.StoragePath (it used the current application, application first), so that
-            /// it can be given back as -StoragePath.
+            /// Built from the block's owner, vendor then application as in Session.StoragePath, so
+            /// that it can be given back as -StoragePath.
             /// </summary>
             public string StoragePath
             {
@@ -458,10 +457,9 @@ namespace Intel.Management.PSModule.Amt
                 }
             }
             /// <summary>
-            /// Mended: returns the byte count before the first zero UTF-16 unit, two zero bytes at
-            /// an even offset (it took any two zero bytes, even across two characters, and returned
-            /// one byte short). For example, bytes 41 00 00 01 00 00 give 4. With no zero unit
-            /// present, the whole stream length is returned.
+            /// Returns the byte count before the first zero UTF-16 unit, two zero bytes at an even
+            /// offset. For example, bytes 41 00 00 01 00 00 give 4. With no zero unit present, the
+            /// whole stream length is returned.
             /// </summary>
             private int GetWideNullTerminatorLength()
             {
@@ -688,8 +686,8 @@ namespace Intel.Management.PSModule.Amt
                 else if (_lineIndex < _stream.Length)
                 {
                     // GetBuffer may be longer than Length, but _lineIndex is bounded by Length
-                    // here. Mended: the byte is passed as an object, since PowerShell 7's
-                    // PSObject(int) constructor took it as a member capacity and dropped it.
+                    // here. The byte is passed as an object, which PowerShell 7's PSObject(int)
+                    // constructor would otherwise take as a capacity.
                     content.Add(new PSObject((object)_stream.GetBuffer()[_lineIndex]));
                 }
                 // The index advances even when nothing is added, so an empty list signals the end
@@ -813,9 +811,8 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.String:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
-                        // In this case each item must be a plain string. Mended: the other text
-                        // cases read each item as an object (they cast it to PSObject, which
-                        // PowerShell 7's plain strings are not).
+                        // In this case each item must be a plain string, whereas the other text
+                        // cases take any object and use its text.
                         foreach (String line in content)
                         {
                             byte[] lineData = System.Text.Encoding.Unicode.GetBytes(line);
@@ -991,8 +988,6 @@ namespace Intel.Management.PSModule.Amt
             {
                 // Force only changes the order of removal from the drive and unregistration.
                 // Without Force, a failed unregistration throws before the item is removed.
-                // Mended: the session is removed from _parent, the container that lists it, not
-                // from its own manager, which never listed it.
                 if (provider != null && provider.Force.IsPresent)
                 {
                     _parent.RemoveChildItem(this);
@@ -1152,9 +1147,8 @@ namespace Intel.Management.PSModule.Amt
 
                         if (ownerHandle == _stgManager.GetCurrentApplicationHandle())
                         {
-                            // Mended: the current application's own blocks are already loaded, so
-                            // it is skipped; the loop used to stop here and miss the applications
-                            // listed after it.
+                            // The current application's own blocks are loaded already, so it is
+                            // skipped.
                             continue;
                         }
                         LoadBocks(ownerHandle, tempItems);
