@@ -7,7 +7,8 @@ namespace Intel.Management.PSModule.Tests
     {
         /// <summary>
         /// Runs a script on the AMT drive of a host, with $P the profiles folder, $dev a connection
-        /// to the host's device, Profile (name, authentication method) and Cert (InstanceID).
+        /// to the host's device, Profile (name, authentication method) and Cert (a certificate added
+        /// to the device's TLS store, as the DeviceCertificate its entry gives).
         /// </summary>
         private static string Start(string host)
         {
@@ -19,7 +20,7 @@ function Profile($n, $a) { $w = New-Object Intel.Management.PSModule.Amt.Wireles
 function Cert($id) { $k = [Security.Cryptography.RSA]::Create(2048)
   $r = [Security.Cryptography.X509Certificates.CertificateRequest]::new('CN=' + $id, $k, 'SHA256', [Security.Cryptography.RSASignaturePadding]::Pkcs1)
   $c = $r.CreateSelfSigned([DateTimeOffset]::Now, [DateTimeOffset]::Now.AddDays(1))
-  New-Object Intel.Management.PSModule.Amt.DeviceCertificate([Convert]::ToBase64String($c.RawData), $id, $false) }
+  New-Item ""AMT:\TLS\Certificates\$id"" -Value $c | Out-Null; (Get-Item ""AMT:\TLS\Certificates\$($c.Thumbprint)"").Value }
 ";
         }
 
@@ -103,16 +104,15 @@ $sent = foreach ($n in 'PSKValue', 'PSKPassPhrase') { if ($s.GetProperty($n).IsN
         public void SaveProfile_Sends8021xSettingsWithTheCredentials()
         {
             string[] lines = Run("ieee-host", @"
-foreach ($id in 'client-cert', 'ca-cert') { $i = $dev.NewInstance('AMT_PublicKeyCertificate'); $i.SetProperty('InstanceID', $id); $i.Create() | Out-Null }
 $e = Profile 'corp' 'WPA IEEE 802.1x'; $i = $e.IEEE; $i.AuthenticationProtocol = 'EAPFAST_MSCHAPv2'; $i.Password = 'pw'
 $i.PACPassword = 'pac'; $i.ProtectedAccessCredential = [byte[]](1,2,3); $i.ClientCredential = Cert 'client-cert'; $i.CACredential = Cert 'ca-cert'
 New-Item ""$P\corp"" -Value $e | Out-Null
 $s = $dev.NewReference('CIM_IEEE8021xSettings').Get()
 'AuthenticationProtocol', 'Password', 'PACPassword', 'ProtectedAccessCredential' | ForEach-Object { $s.GetProperty($_).ToString() }
-'ClientCredential', 'CACredential' | ForEach-Object { $s.GetProperty($_).Ref.Get().GetProperty('InstanceID').ToString() }
+'ClientCredential', 'CACredential' | ForEach-Object { $s.GetProperty($_).Ref.Get().GetProperty('InstanceID').ToString() -eq $i.$_.InstanceID }
 $v = (Get-ChildItem $P).Value
 ($s.GetProperty('InstanceID').ToString() -eq $v.InstanceID), $v.IEEE.AuthenticationProtocol, $v.IEEE.ServerCertificateNameComparison -join '|'");
-            Assert.Equal(new[] { "4", "pw", "pac", "AQID", "client-cert", "ca-cert", "True|EAPFAST_MSCHAPv2|" }, lines);
+            Assert.Equal(new[] { "4", "pw", "pac", "AQID", "True", "True", "True|EAPFAST_MSCHAPv2|" }, lines);
         }
 
         [Theory]
