@@ -114,6 +114,16 @@ namespace Intel.Management.Wsman
         public virtual void Deleted(CimInstance instance)
         {
         }
+
+        /// <summary>
+        /// A reference to a stored instance, as a method's answer hands it out.
+        /// </summary>
+        protected ManagedReference NewReference(string className, string key, string value)
+        {
+            ManagedReference reference = new ManagedReference(className, new WsmanConnection(_device.Address, null, null));
+            reference.AddSelector(key, value);
+            return reference;
+        }
     }
 
     internal class Device

@@ -51,9 +51,7 @@ namespace Intel.Management.Wsman
             created.Set("X509Certificate", blob);
             created.Set("TrustedRootCertficate", trustedRoot ? "true" : "false");
             _device.Create(created);
-            ManagedReference reference = new ManagedReference(created.ClassName, new WsmanConnection(_device.Address, null, null));
-            reference.AddSelector("InstanceID", created.Text("InstanceID"));
-            output.Set("CreatedCertificate", reference);
+            output.Set("CreatedCertificate", NewReference(created.ClassName, "InstanceID", created.Text("InstanceID")));
             return "0";
         }
 

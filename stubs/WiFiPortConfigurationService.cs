@@ -42,8 +42,7 @@ namespace Intel.Management.Wsman
             if (add)
             {
                 _device.Create(settings);
-                reference = new ManagedReference(SettingsClass, (WsmanConnection)reference.Connection);
-                reference.AddSelector("InstanceID", id);
+                reference = NewReference(SettingsClass, "InstanceID", id);
             }
             else
             {
