@@ -15,8 +15,11 @@ namespace Intel.Management.PSModule.Tests
         public void H1_HeciDriveListsSetupAndItsChildren()
         {
             Assert.Equal("HECI", PowerShellHost.Run("(Get-PSDrive HECI).Name")[0].ToString());
-            Assert.Equal(new[] { "Setup" }, PowerShellHost.Run("Get-ChildItem HECI:\\ | ForEach-Object Name").Select(o => o.ToString()));
+            Assert.Equal(new[] { "Setup" }, PowerShellHost.Run("Get-ChildItem HECI:\\ | ForEach-Object PSChildName").Select(o => o.ToString()));
             Assert.Equal(new[] { "Etc", "Log", "Parameters" }, PowerShellHost.Run("Get-ChildItem HECI:\\Setup | ForEach-Object Name").Select(o => o.ToString()));
+            Assert.Equal(new[] { "Etc", "Log", "Parameters", "CodeVersions", "Protocols", "1", "2", "3" }, PowerShellHost.Run(
+                "Set-Location HECI:\\Setup; Get-ChildItem | ForEach-Object Name; Set-Location Etc; Get-ChildItem | ForEach-Object Name; " +
+                "Set-Location ..\\Log; Get-ChildItem | ForEach-Object PSChildName").Select(o => o.ToString()));
         }
 
         [Fact]

@@ -24,12 +24,12 @@ namespace Intel.Management.PSModule.Heci
         #endregion
         #region Methods
         /// <summary>
-        /// Creates the single default drive, HECI, rooted at "\" and carrying the session's
-        /// credential.
+        /// Creates the single default drive, HECI, with an empty root (a root of "\" becomes "/",
+        /// which PowerShell on Linux takes as a file-system path) and the session's credential.
         /// </summary>
         protected override Collection<PSDriveInfo> InitializeDefaultDrives()
         {
-            PSDriveInfo drive = new HeciInfo(new PSDriveInfo("HECI", ProviderInfo, "\\", "Host Embedded Controller Interface", Credential));
+            PSDriveInfo drive = new HeciInfo(new PSDriveInfo("HECI", ProviderInfo, string.Empty, "Host Embedded Controller Interface", Credential));
             _drives.Add(drive);
             return _drives;
         }
