@@ -92,13 +92,13 @@ namespace Intel.Management.PSModule
         {
             SettingsContainer c = _parent as SettingsContainer;
             // Input goes through TimeSpan.Parse, so "01:30:00" is stored as "5400" for SECONDS and
-            // as "90" for minutes.
+            // as "90" for minutes. Only whole units are stored, as Value reads them back.
             TimeSpan newTimeSpan = TimeSpan.Parse(values.ToString());
 
             if (_units == TimespanUnits.SECONDS)
-                c.SetSetting(_name, newTimeSpan.TotalSeconds.ToString());
+                c.SetSetting(_name, ((int)newTimeSpan.TotalSeconds).ToString());
             else
-                c.SetSetting(_name, newTimeSpan.TotalMinutes.ToString());
+                c.SetSetting(_name, ((int)newTimeSpan.TotalMinutes).ToString());
 
             // Caches the value just written so the next read does not re-parse the stored text.
             _value = newTimeSpan;
@@ -213,6 +213,7 @@ namespace Intel.Management.PSModule
             {
                 vals = new string[] { values as string };
                 ValueMap map = ValueMap.CreateFromStringValue(values.ToString(), _valuemap);
+                if (map == null) throw new PSArgumentException();
                 maps.Add(map);
                 vals[0] = map.Value;
             }
@@ -222,6 +223,7 @@ namespace Intel.Management.PSModule
                 for (int i = 0; i < vals.Length; ++i)
                 {
                     ValueMap map = ValueMap.CreateFromStringValue((values as object[])[i].ToString(), _valuemap);
+                    if (map == null) throw new PSArgumentException();
                     maps.Add(map);
                     vals[i] = map.Value;
                 }
@@ -278,7 +280,7 @@ namespace Intel.Management.PSModule
                 vals = new string[] { values as string };
                 vals[0] = values.ToString();
             }
-            else if (values is string[])
+            else if (values is object[])
             {
                 vals = values as object[];
             }

@@ -7,8 +7,8 @@ namespace Intel.Management.Wsman
 {
     /// <summary>
     /// Stores certificates as AMT_PublicKeyCertificate and RSA keys as AMT_PublicPrivateKeyPair.
-    /// Answers 2058 to a duplicate, 2063 to a blob that is no RSA certificate, 2062 to a blob
-    /// that is no RSA private key.
+    /// Answers 2058 to a duplicate, 2063 to a blob that is no RSA certificate or to AddCertificate
+    /// of one whose key pair is not stored, 2062 to a blob that is no RSA private key.
     /// </summary>
     internal class PublicKeyManagementService : DeviceService
     {
@@ -38,6 +38,8 @@ namespace Intel.Management.Wsman
                 using (RSA key = cert.GetRSAPublicKey())
                 {
                     if (key == null) return "2063";
+                    if (!trustedRoot && _device.Find("AMT_PublicPrivateKeyPair", "DERKey", Convert.ToBase64String(key.ExportRSAPublicKey())) == null)
+                        return "2063";
                 }
             }
             catch (Exception)

@@ -114,12 +114,12 @@ namespace Intel.Management.PSModule.Tests
                 "$p.ImportKey('" + pfx + "', 'pw'); $p.ConfiguationNonce = [byte[]](1..20); $p.SignData();" +
                 "$leaf = $p.Chain | Where-Object HasPrivateKey;" +
                 "[Security.Cryptography.X509Certificates.RSACertificateExtensions]::GetRSAPublicKey($leaf).VerifyData($p.Data, $p.Signature, 'SHA256', [Security.Cryptography.RSASignaturePadding]::Pkcs1);" +
-                "$p.SetPassword('P@ssw0rd'); $p.PasswordHash;" +
+                "$p.PasswordHash = 'ABC'; $p.PasswordHash; $p.SetPassword('P@ssw0rd'); $p.PasswordHash;" +
                 "$p.SaveChain(); $p.CertChainStatus.ToString(); (Get-Item HECI:\\Setup\\Parameters).Value.CertChainStatus.ToString();" +
                 "$p.FromXmlString('<AmtSetupParameters><McNonce>AQID</McNonce><ConfigNonce>BAUG</ConfigNonce></AmtSetupParameters>');" +
                 "($p.McNonce -join ',') + ';' + ($p.ConfiguationNonce -join ',')").ToArray();
             string hash = Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes("admin:Digest:4A0B0000000000000000000000000000:P@ssw0rd")));
-            Assert.Equal(new object[] { "NotStarted", true, hash, "Complete", "Complete", "1,2,3;4,5,6" }, r.Select(o => o.BaseObject));
+            Assert.Equal(new object[] { "NotStarted", true, "ABC", hash, "Complete", "Complete", "1,2,3;4,5,6" }, r.Select(o => o.BaseObject));
         }
 
         [Theory]

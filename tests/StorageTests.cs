@@ -84,10 +84,14 @@ namespace Intel.Management.PSModule.Tests
         [Fact]
         public void A4_SetContentWritesBlocks()
         {
-            Assert.Equal(new[] { "third", "1,2,3", "notes:4096", "raw:4096", "big:8192" }, Run(NewHost(), S1 +
+            Assert.Equal(new[] { "third", "1,2,3", "third,fourth", "third,fourth", "1,2,3", "notes:4096", "raw:4096", "copy:4096", "piped:4096", "big:8192" }, Run(NewHost(), S1 +
                 @"Set-Content $s -BlockName notes -Value first,second; Set-Content $s -BlockName notes -Value third;" +
                 @"Get-Content $s -BlockName notes;" +
                 @"Set-Content $s -BlockName raw -Encoding Byte -Value ([byte[]](1,2,3));" +
+                @"(Get-Content $s -BlockName raw -Encoding Byte)[0..2] -join ',';" +
+                @"$v = @(Get-Content $s -BlockName notes) + 'fourth'; Set-Content $s -BlockName copy -Value $v; $v | Set-Content $s -BlockName piped;" +
+                @"(Get-Content $s -BlockName copy) -join ','; (Get-Content $s -BlockName piped) -join ',';" +
+                @"Set-Content $s -BlockName raw -Encoding Byte -Value (Get-Content $s -BlockName raw -Encoding Byte)[0..2];" +
                 @"(Get-Content $s -BlockName raw -Encoding Byte)[0..2] -join ',';" +
                 @"Set-Content $s -BlockName big -AllocationSize 5000 -Value x;" +
                 @"(Get-ItemProperty $s).Blocks | % { $_.BlockName + ':' + $_.BlockSize }"));
@@ -96,8 +100,9 @@ namespace Intel.Management.PSModule.Tests
         [Fact]
         public void A5_GetContentReadsBlocksByNameHandleAndStoragePath()
         {
-            Assert.Equal(new[] { "first", "second", "4096:102", "first", "second", "first", "second", @".\Vendor1\App1", "first", "second" }, Run(NewHost(), S1 +
+            Assert.Equal(new[] { "first", "second", "AB", "AB", "4096:102", "first", "second", "first", "second", @".\Vendor1\App1", "first", "second" }, Run(NewHost(), S1 +
                 @"Set-Content $s -BlockName notes -Value first,second; Get-Content $s -BlockName notes;" +
+                @"Set-Content $s -BlockName ab -Encoding Byte -Value ([byte[]](65,66,0)); Get-Content $s -BlockName ab -Encoding Ascii; Get-Content $s -BlockName ab -Encoding UTF8;" +
                 @"$b = Get-Content $s -BlockName notes -Encoding Byte; ""$($b.Count):$($b[0])"";" +
                 @"Get-Content $s -BlockHandle (Get-ItemProperty $s).Blocks[0].Handle;" +
                 @"New-Item AMT:\3PDStorage\s2 -StoragePath Contoso\Vendor2\App2 | Out-Null;" +

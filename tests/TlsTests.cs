@@ -41,7 +41,7 @@ namespace Intel.Management.PSModule.Tests
                 "foreach ($c in $ca, $leaf) { $p = Get-ItemProperty \"AMT:\\TLS\\Certificates\\$($c.Thumbprint)\" -Name InstanceID,TrustedRootCertificate; \"$($p.InstanceID)=$($p.TrustedRootCertificate)\" }" +
                 "Remove-Item \"AMT:\\TLS\\Certificates\\$($ca.Thumbprint)\";" +
                 "(Get-ChildItem AMT:\\TLS\\Certificates).Thumbprint -eq $leaf.Thumbprint");
-            Assert.Equal(new[] { "True", "Intel(r) AMT Certificate: Handle: 0=True", "Intel(r) AMT Certificate: Handle: 1=False", "True" }, output);
+            Assert.Equal(new[] { "True", "Intel(r) AMT Certificate: Handle: 0=True", "Intel(r) AMT Certificate: Handle: 2=False", "True" }, output);
         }
 
         [Theory]
@@ -64,7 +64,7 @@ namespace Intel.Management.PSModule.Tests
                 "New-Item AMT:\\TLS\\Certificates\\leaf -Value $leaf | Out-Null;" +
                 "$k = Get-ChildItem AMT:\\TLS\\RsaKeys; $k.Name;" +
                 "[Convert]::ToBase64String($k.Value.ExportRSAPublicKey()) -eq [Convert]::ToBase64String($key.ExportRSAPublicKey())");
-            Assert.Equal(new[] { "Intel(r) AMT Key: Handle: 1", "True" }, output);
+            Assert.Equal(new[] { "Intel(r) AMT Key: Handle: 0", "True" }, output);
         }
 
         [Theory]
@@ -122,13 +122,15 @@ namespace Intel.Management.PSModule.Tests
                 "Show LocalSettings; Show RemoteSettings;" +
                 "Set-Item AMT:\\TLS\\RemoteSettings\\Enabled -Value $true;" +
                 "Set-Item AMT:\\TLS\\RemoteSettings\\TrustedCN -Value ([string[]]('a.example','b.example')); Show RemoteSettings;" +
-                "Remove-Item AMT:\\TLS\\RemoteSettings\\TrustedCN; Show RemoteSettings").Select(o => o.ToString()).ToArray();
+                "Remove-Item AMT:\\TLS\\RemoteSettings\\TrustedCN; Show RemoteSettings;" +
+                "Set-Item AMT:\\TLS\\RemoteSettings\\TrustedCN -Value 'c.example','d.example'; Show RemoteSettings").Select(o => o.ToString()).ToArray();
             Assert.Equal(new[]
             {
                 "AcceptNonSecureConnections=True;Enabled=False;MutualAuthentication=False;TrustedCN=",
                 "Enabled=False;MutualAuthentication=False;TrustedCN=",
                 "Enabled=True;MutualAuthentication=False;TrustedCN=a.example,b.example",
-                "Enabled=True;MutualAuthentication=False;TrustedCN="
+                "Enabled=True;MutualAuthentication=False;TrustedCN=",
+                "Enabled=True;MutualAuthentication=False;TrustedCN=c.example,d.example"
             }, output);
         }
     }

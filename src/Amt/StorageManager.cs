@@ -355,9 +355,9 @@ namespace Intel.Management.PSModule.Amt
 
             public void Remove()
             {
-                // The local list is only updated when the firmware reports "0". The cached
-                // ReturnValue is compared as a string.
-                if (_stgManager.DeallocateBlock(this.Handle).GetProperty("ReturnValue").Equals("0"))
+                // The local list is only updated when the firmware reports "0". The ReturnValue
+                // is compared by its text.
+                if (_stgManager.DeallocateBlock(this.Handle).GetProperty("ReturnValue").ToString().Equals("0"))
                 {
                     _stgManager.SessionItem.DeAllocateBlock(this);
                 }
@@ -503,7 +503,7 @@ namespace Intel.Management.PSModule.Amt
                     }
 
                 }
-                return len - nullTermLen;
+                return len;
             }
             /// <summary>
             /// When size is greater than 0, lines are kept for one-per-call output and empty lines
@@ -620,10 +620,13 @@ namespace Intel.Management.PSModule.Amt
                     // Find the block by name if reader handle not specified
                     if (handle == uint.MaxValue)
                     {
-                        // FindBlock returns null when no block matches. Both branches need the
-                        // block to be in the session's cached list, and the handle lookup throws
-                        // when it is missing.
+                        // FindBlock returns null when no block matches, which is reported as
+                        // not found, the same as the handle lookup does.
                         StorageManager.StorageBlock block = _stgManager.SessionItem.FindBlock(_params.BlockName, _applicationBlock, _vendorBlock);
+                        if (block == null)
+                        {
+                            throw new StorageOperationException(Intel.Management.PSModule.Properties.Resources.BLOCK_NOT_FOUND);
+                        }
                         handle = block.Handle;
                         blockSize = block.BlockSize;
                     }
@@ -705,6 +708,7 @@ namespace Intel.Management.PSModule.Amt
             private StorageManager _stgManager;
             private SetContentDynamicParameters _params;
             private System.IO.MemoryStream _stream;
+            private ArrayList _content = new ArrayList();
             private string _vendorBlock;
             private string _applicationBlock;
 
@@ -769,10 +773,11 @@ namespace Intel.Management.PSModule.Amt
                 {
                     case FileSystemCmdletProviderEncoding.Unknown:
                     case FileSystemCmdletProviderEncoding.Byte:
-                        // Just write content straight to memory
-                        foreach (byte b in content)
+                        // Just write content straight to memory; bytes read back by Get-Content
+                        // come wrapped in a PSObject.
+                        foreach (object b in content)
                         {
-                            _stream.WriteByte(b);
+                            _stream.WriteByte((byte)PSObject.AsPSObject(b).BaseObject);
                         }
                         break;
                     case FileSystemCmdletProviderEncoding.Ascii:
@@ -811,11 +816,11 @@ namespace Intel.Management.PSModule.Amt
                         break;
                     case FileSystemCmdletProviderEncoding.String:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
-                        // In this case each item must be a plain string, whereas the other text
-                        // cases take any object and use its text.
-                        foreach (String line in content)
+                        // As in the other text cases, each item is taken by its text, so strings
+                        // wrapped in a PSObject are written too.
+                        foreach (object line in content)
                         {
-                            byte[] lineData = System.Text.Encoding.Unicode.GetBytes(line);
+                            byte[] lineData = System.Text.Encoding.Unicode.GetBytes(line.ToString());
                             _stream.Write(lineData, 0, lineData.Length);
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
@@ -873,7 +878,8 @@ namespace Intel.Management.PSModule.Amt
             /// <summary>
             /// Resolves the target block, then allocates one when nothing was found. The allocation
             /// size is the parameter value, raised to the rounded-up payload length when that is
-            /// larger.
+            /// larger. Set-Content calls Write once for each pipeline object, so each call writes
+            /// the content of all calls so far into the same block.
             /// </summary>
             public IList Write(IList content)
             {
@@ -891,7 +897,8 @@ namespace Intel.Management.PSModule.Amt
                 }
 
                 // Get the output stream
-                System.IO.Stream output = GetEncodedContent(content);
+                _content.AddRange(content);
+                System.IO.Stream output = GetEncodedContent(_content);
 
                 uint allocationSize = _params.AllocationSize;
                 // Check if output grew beyond allocation size
@@ -907,6 +914,7 @@ namespace Intel.Management.PSModule.Amt
                     // allocationSize.
                     handle = _stgManager.SessionItem.AllocateBlock(_params.BlockName, allocationSize).Handle;
                 }
+                _params.BlockHandle = handle;
 
                 _stgManager.LockBlock(handle);
                 try

@@ -296,19 +296,19 @@ namespace Intel.Management.PSModule.Amt
                     throw new PSArgumentException("Only X509 Certificates can be created in this container");
 
                 IManagedReference tlsService = conn.NewReference("SELECT * FROM AMT_PublicKeyManagementService");
+                // Trusted root certificates are added without a private key; every other type
+                // first sends the certificate's private key, if one can be encoded, because the
+                // device takes such a certificate only when its key pair is already stored.
+                if (String.Compare(type, "TrustedRootCertificate", true) != 0)
+                {
+                    AddCertificateKey(cert, tlsService);
+                }
                 // NewItem passes false for allowDuplicate, so adding a certificate the device
                 // already holds throws rather than returning the existing entry.
                 IManagedReference certref = AddCertificate(cert, type, tlsService, false);
                 // The created certificate is read back so the InstanceID and trusted-root flag
                 // shown in the drive are the device's own values, not ones assumed locally.
                 IManagedInstance addedCert = certref.Get();
-
-                // Trusted root certificates are added without a private key; every other type also
-                // sends the certificate's private key, if one can be encoded.
-                if (String.Compare(type, "TrustedRootCertificate", true) != 0)
-                {
-                    AddCertificateKey(cert, tlsService);
-                }
 
                 bool trusted = Boolean.Parse(addedCert.GetProperty("TrustedRootCertficate").ToString());
                 string instanceId = addedCert.GetProperty("InstanceID").ToString();
