@@ -77,9 +77,9 @@ namespace Intel.Management.PSModule
                 if (_value == null)
                 {
                     int time = Int32.Parse(c.GetSetting(_name));
-                    // Any unit other than SECONDS is read as minutes. A stored "90" gives 00:01:30
-                    // for SECONDS and 01:30:00 otherwise.
-                    if (_units == TimespanUnits.SECONDS)
+                    // Any unit other than Seconds is read as minutes. A stored "90" gives 00:01:30
+                    // for Seconds and 01:30:00 otherwise.
+                    if (_units == TimespanUnits.Seconds)
                         _value = new TimeSpan(0, 0, time);
                     else
                         _value = new TimeSpan(0, time, 0);
@@ -91,11 +91,11 @@ namespace Intel.Management.PSModule
         public override void SetItem(object values, DriveProvider provider)
         {
             SettingsContainer c = _parent as SettingsContainer;
-            // Input goes through TimeSpan.Parse, so "01:30:00" is stored as "5400" for SECONDS and
-            // as "90" for minutes. Only whole units are stored, as Value reads them back.
+            // Input goes through TimeSpan.Parse, so "01:30:00" is stored as "5400" for Seconds and
+            // as "90" for Minutes. Only whole units are stored, as Value reads them back.
             TimeSpan newTimeSpan = TimeSpan.Parse(values.ToString());
 
-            if (_units == TimespanUnits.SECONDS)
+            if (_units == TimespanUnits.Seconds)
                 c.SetSetting(_name, ((int)newTimeSpan.TotalSeconds).ToString());
             else
                 c.SetSetting(_name, ((int)newTimeSpan.TotalMinutes).ToString());

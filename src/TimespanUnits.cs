@@ -1,9 +1,9 @@
 namespace Intel.Management.PSModule {
     /// <summary>
-    /// Units of a TimespanSetting: SECONDS, or minutes.
+    /// Units of a TimespanSetting: seconds or minutes.
     /// </summary>
     internal enum TimespanUnits {
-        SECONDS,
-        minutes
+        Seconds,
+        Minutes
     }
 }
