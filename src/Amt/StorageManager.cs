@@ -83,7 +83,7 @@ namespace Intel.Management.PSModule.Amt
         }
 
         /// <summary>
-        /// Dynamic parameters for creating a session. StoragePath is split by GetStorageParamaters
+        /// Dynamic parameters for creating a session. StoragePath is split by GetStorageParameters
         /// into enterprise, vendor and application.
         /// </summary>
         class SessionDynamicParameters
@@ -143,7 +143,7 @@ namespace Intel.Management.PSModule.Amt
             private uint _blockHandle;
             private string _blockName;
             private string _storagePath;
-            private string _delimeter;
+            private string _delimiter;
 
             public GetContentDynamicParameters()
             {
@@ -155,7 +155,7 @@ namespace Intel.Management.PSModule.Amt
                 _blockName = String.Empty;
                 // The delimiter is split into single characters when reading. With the default
                 // CRLF, a bare CR or LF also splits lines.
-                _delimeter = Environment.NewLine;
+                _delimiter = Environment.NewLine;
                 _storagePath = string.Empty;
             }
             [Parameter(
@@ -195,11 +195,11 @@ namespace Intel.Management.PSModule.Amt
             {
                 get
                 {
-                    return _delimeter;
+                    return _delimiter;
                 }
                 set
                 {
-                    _delimeter = value;
+                    _delimiter = value;
                 }
             }
             [Parameter(
@@ -234,7 +234,7 @@ namespace Intel.Management.PSModule.Amt
         {
             private FileSystemCmdletProviderEncoding _encoding;
             private uint _blockHandle;
-            private string _delimeter;
+            private string _delimiter;
             private string _blockName;
             private string _storagePath;
             private uint _allocationSize;
@@ -248,7 +248,7 @@ namespace Intel.Management.PSModule.Amt
                 _allocationSize = 0;
                 _blockHandle = uint.MaxValue;
                 _blockName = String.Empty;
-                _delimeter = Environment.NewLine;
+                _delimiter = Environment.NewLine;
                 _storagePath = string.Empty;
             }
             [Parameter(
@@ -325,8 +325,8 @@ namespace Intel.Management.PSModule.Amt
             )]
             public string Delimiter
             {
-                get { return _delimeter; }
-                set { _delimeter = value; }
+                get { return _delimiter; }
+                set { _delimiter = value; }
             }
         }
 
@@ -441,7 +441,7 @@ namespace Intel.Management.PSModule.Amt
                 _params = dynamicParams;
 
                 String enterprise;
-                stgManager.GetStorageParamaters(_params.StoragePath, out _vendorBlock, out _applicationBlock, out enterprise);
+                stgManager.GetStorageParameters(_params.StoragePath, out _vendorBlock, out _applicationBlock, out enterprise);
 
                 Application currentApp = _stgManager.SessionItem.GetCurrentStorageApplication();
 
@@ -718,7 +718,7 @@ namespace Intel.Management.PSModule.Amt
                 _params = dynamicParams;
 
                 String enterprise;
-                stgManager.GetStorageParamaters(_params.StoragePath, out _vendorBlock, out _applicationBlock, out enterprise);
+                stgManager.GetStorageParameters(_params.StoragePath, out _vendorBlock, out _applicationBlock, out enterprise);
 
                 Application currentApp = _stgManager.SessionItem.GetCurrentStorageApplication();
 
@@ -1159,7 +1159,7 @@ namespace Intel.Management.PSModule.Amt
                             // skipped.
                             continue;
                         }
-                        LoadBocks(ownerHandle, tempItems);
+                        LoadBlocks(ownerHandle, tempItems);
                     }
                     _sharedCached = true;
                     _items = tempItems;
@@ -1179,7 +1179,7 @@ namespace Intel.Management.PSModule.Amt
 
                 if (!_ownedCached)
                 {
-                    LoadBocks(_stgManager.GetCurrentApplicationHandle(), tempItems);
+                    LoadBlocks(_stgManager.GetCurrentApplicationHandle(), tempItems);
                     _ownedCached = true;
                     _items = tempItems;
                 }
@@ -1188,7 +1188,7 @@ namespace Intel.Management.PSModule.Amt
             /// Appends the blocks of one owner to the list, one GetBlockAttributes call per block.
             /// A null handle array means the owner has no blocks.
             /// </summary>
-            private void LoadBocks(uint appHandle, List<StorageBlock> list)
+            private void LoadBlocks(uint appHandle, List<StorageBlock> list)
             {
                 IWI handleArray = _stgManager.GetAllocatedBlocks(appHandle).GetProperty("BlockHandles");
                 if (handleArray != null)
@@ -1309,7 +1309,7 @@ namespace Intel.Management.PSModule.Amt
             SessionDynamicParameters dynamicParam = provider.GetDynamicParameters() as SessionDynamicParameters;
             StorageManager stgManager = new StorageManager(this);
             string vendor, app, entName;
-            GetStorageParamaters(dynamicParam.StoragePath, out vendor, out app, out entName);
+            GetStorageParameters(dynamicParam.StoragePath, out vendor, out app, out entName);
 
             stgManager.Enterprise = entName;
             stgManager.RegisterApplication(dynamicParam.UUID, vendor, app, entName);
@@ -1331,7 +1331,7 @@ namespace Intel.Management.PSModule.Amt
         /// parts are vendor and application, and three or more are enterprise, vendor and
         /// application, with any extra parts ignored. Missing parts come back as empty strings.
         /// </summary>
-        public void GetStorageParamaters(String path, out string vendor, out string appName, out string entName)
+        public void GetStorageParameters(String path, out string vendor, out string appName, out string entName)
         {
             vendor = string.Empty;
             appName = string.Empty;

@@ -102,10 +102,10 @@ namespace Intel.Management.PSModule.Amt
                 // returned by the query is shown.
                 foreach (IWsmanItem item in conn.ExecQuery("SELECT * FROM AMT_TLSCredentialContext"))
                 {
-                    IManagedInstance cert1 = item.Object.GetProperty("ElementInContext").Ref.Get();
+                    IManagedInstance certInstance = item.Object.GetProperty("ElementInContext").Ref.Get();
                     cert = new DeviceCertificate(
-                        cert1.GetProperty("X509Certificate").ToString(),
-                        cert1.GetProperty("InstanceID").ToString(),
+                        certInstance.GetProperty("X509Certificate").ToString(),
+                        certInstance.GetProperty("InstanceID").ToString(),
                         false);
                 }
                 // With no credential context, an empty certificate is shown, so the

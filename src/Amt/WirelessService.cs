@@ -199,10 +199,10 @@ namespace Intel.Management.PSModule.Amt
                 // be shorter than the device's list or empty.
                 foreach (IWsmanItem item in _settingsObj.GetProperty("SupportedPortTypes"))
                 {
-                    string tempStr;
-                    if (valueList.TryGetValue(item.ToString(), out tempStr))
+                    string displayName;
+                    if (valueList.TryGetValue(item.ToString(), out displayName))
                     {
-                        strValues.Add(tempStr);
+                        strValues.Add(displayName);
                     }
                 }
 
@@ -225,10 +225,10 @@ namespace Intel.Management.PSModule.Amt
 
                 foreach (IWsmanItem item in _settingsObj.GetProperty("SupportedAuthenticationMethods"))
                 {
-                    string tempStr;
-                    if (valueList.TryGetValue(item.ToString(), out tempStr))
+                    string displayName;
+                    if (valueList.TryGetValue(item.ToString(), out displayName))
                     {
-                        strValues.Add(tempStr);
+                        strValues.Add(displayName);
                     }
                 }
                 writer.Add(new DriveEntry("SupportedAuthenticationMethods",
@@ -238,10 +238,10 @@ namespace Intel.Management.PSModule.Amt
                 valueList = WirelessProfile.SupportedEncryptionMethods;
                 foreach (IWsmanItem item in _settingsObj.GetProperty("SupportedEncryptionMethods"))
                 {
-                    string tempStr;
-                    if (valueList.TryGetValue(item.ToString(), out tempStr))
+                    string displayName;
+                    if (valueList.TryGetValue(item.ToString(), out displayName))
                     {
-                        strValues.Add(tempStr);
+                        strValues.Add(displayName);
                     }
                 }
                 writer.Add(new DriveEntry("SupportedEncryptionMethods",
@@ -263,10 +263,10 @@ namespace Intel.Management.PSModule.Amt
                 valueList = WirelessProfile.IEEESettings.SupportedAuthenticationProtocols;
                 foreach (IWsmanItem item in _settingsObj.GetProperty("SupportedAuthenticationProtocols"))
                 {
-                    string tempStr;
-                    if (valueList.TryGetValue(item.ToString(), out tempStr))
+                    string displayName;
+                    if (valueList.TryGetValue(item.ToString(), out displayName))
                     {
-                        strValues.Add(tempStr);
+                        strValues.Add(displayName);
                     }
                 }
                 writer.Add(new DriveEntry("SupportedAuthenticationProtocols",
@@ -375,10 +375,10 @@ namespace Intel.Management.PSModule.Amt
                     settings.SetProperty("WiFiEndpointSettings", profileRef);
                 }
 
-                IManagedInstance IEEESettings = null;
+                IManagedInstance ieeeSettings = null;
                 IManagedInstance baseSetting = connection.NewInstance("CIM_WiFiEndpointSettings");
                 IManagedReference clientCredentialRef = null;
-                IManagedReference CACredentialRef = null;
+                IManagedReference caCredentialRef = null;
                 
 
                 baseSetting.SetProperty("ElementName", profile.Name);
@@ -418,13 +418,13 @@ namespace Intel.Management.PSModule.Amt
                 // IEEE8021xSettings input built.
                 if (authValue.Value.Equals("5") || authValue.Value.Equals("7"))
                 {
-                    IEEESettings = connection.NewInstance("CIM_IEEE8021xSettings");
-                    IEEESettings.SetProperty("InstanceID", profile.Name);
-                    IEEESettings.SetProperty("ElementName", profile.Name);
+                    ieeeSettings = connection.NewInstance("CIM_IEEE8021xSettings");
+                    ieeeSettings.SetProperty("InstanceID", profile.Name);
+                    ieeeSettings.SetProperty("ElementName", profile.Name);
 
                     ValueMap authProtocolValue = ValueMap.Create("1",WirelessProfile.IEEESettings.SupportedAuthenticationProtocols);
                     authProtocolValue.Value = authProtocolValue.GetValueFromString(profile.IEEE.AuthenticationProtocol);
-                    IEEESettings.SetProperty("AuthenticationProtocol",
+                    ieeeSettings.SetProperty("AuthenticationProtocol",
                        authProtocolValue.Value.ToString());
 
                     if (profile.IEEE.ClientCredential != null)
@@ -435,12 +435,12 @@ namespace Intel.Management.PSModule.Amt
                     }
                     if (profile.IEEE.CACredential != null)
                     {
-                        CACredentialRef = TLSService.GetCertificateRef(profile.IEEE.CACredential, connection);
+                        caCredentialRef = TLSService.GetCertificateRef(profile.IEEE.CACredential, connection);
                     }
 
                     if (profile.IEEE.ServerCertificateName != null)
                     {
-                        IEEESettings.SetProperty("ServerCertificateName",
+                        ieeeSettings.SetProperty("ServerCertificateName",
                             profile.IEEE.ServerCertificateName);
                     }
                     // The comparison is encoded with the SupportedCertificateComparisonMethods
@@ -450,37 +450,37 @@ namespace Intel.Management.PSModule.Amt
                         ValueMap serverCertValue = ValueMap.Create("1", WirelessProfile.IEEESettings.SupportedCertificateComparisonMethods);
                         serverCertValue.Value = serverCertValue.GetValueFromString(profile.IEEE.ServerCertificateNameComparison);
 
-                        IEEESettings.SetProperty("ServerCertificateNameComparison",
+                        ieeeSettings.SetProperty("ServerCertificateNameComparison",
                             serverCertValue.Value.ToString());
                     }
                     if (profile.IEEE.Username != null)
                     {
-                        IEEESettings.SetProperty("Username", profile.IEEE.Username);
+                        ieeeSettings.SetProperty("Username", profile.IEEE.Username);
                     }
                     if (profile.IEEE.Password != null)
                     {
-                        IEEESettings.SetProperty("Password", profile.IEEE.Password);
+                        ieeeSettings.SetProperty("Password", profile.IEEE.Password);
                     }
                     if (profile.IEEE.Domain != null)
                     {
-                        IEEESettings.SetProperty("Domain", profile.IEEE.Domain);
+                        ieeeSettings.SetProperty("Domain", profile.IEEE.Domain);
                     }
                     if (profile.IEEE.RoamingIdentity != null)
                     {
-                        IEEESettings.SetProperty("RoamingIdentity", profile.IEEE.RoamingIdentity);
+                        ieeeSettings.SetProperty("RoamingIdentity", profile.IEEE.RoamingIdentity);
                     }
                     if (profile.IEEE.ProtectedAccessCredential != null)
                     {
-                        IEEESettings.SetProperty("ProtectedAccessCredential",
+                        ieeeSettings.SetProperty("ProtectedAccessCredential",
                             Convert.ToBase64String(profile.IEEE.ProtectedAccessCredential));
                     }
                     if (profile.IEEE.PACPassword != null)
                     {
-                        IEEESettings.SetProperty("PACPassword", profile.IEEE.PACPassword);
+                        ieeeSettings.SetProperty("PACPassword", profile.IEEE.PACPassword);
                     }
                     if (profile.IEEE.PSK != null)
                     {
-                        IEEESettings.SetProperty("PSK", Convert.ToBase64String(profile.IEEE.PSK));
+                        ieeeSettings.SetProperty("PSK", Convert.ToBase64String(profile.IEEE.PSK));
                     }
 
                 }
@@ -490,20 +490,20 @@ namespace Intel.Management.PSModule.Amt
 
                 // Credential references are sent only alongside 802.1x input; otherwise they stay
                 // null and are left out.
-                if (IEEESettings != null)
+                if (ieeeSettings != null)
                 {
-                    settings.SetProperty("IEEE8021xSettingsInput", IEEESettings);
+                    settings.SetProperty("IEEE8021xSettingsInput", ieeeSettings);
                     if (clientCredentialRef != null)
                     {
                         settings.SetProperty("ClientCredential", clientCredentialRef);
                     }
-                    if (CACredentialRef != null)
+                    if (caCredentialRef != null)
                     {
-                        settings.SetProperty("CACredential", CACredentialRef);
+                        settings.SetProperty("CACredential", caCredentialRef);
                     }
                 }
 
-                IManagedInstance scanConfigDataInst = null;
+                IManagedInstance endpointSettings = null;
                 // Any return value other than "0" throws through AmtException, so a return from
                 // this method means the call succeeded.
                 IManagedInstance response = refToSettings.InvokeMethod(settings);
@@ -511,10 +511,10 @@ namespace Intel.Management.PSModule.Amt
                 switch (response.GetProperty("ReturnValue").ToString())
                 {
                     case "0": //Success
-                        scanConfigDataInst = response.GetProperty("WiFiEndpointSettings").Ref.Get();
+                        endpointSettings = response.GetProperty("WiFiEndpointSettings").Ref.Get();
                         // The caller's profile object is changed in place to carry the InstanceID
                         // the device assigned.
-                        profile.InstanceID = scanConfigDataInst.GetProperty("InstanceID").ToString();
+                        profile.InstanceID = endpointSettings.GetProperty("InstanceID").ToString();
                         break;
                     case "1":
                         AmtException.ThrowInvokeError(response, "Not Supported");
