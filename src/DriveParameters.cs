@@ -130,7 +130,6 @@ namespace Intel.Management.PSModule
         public ValueMapSetting(string name, ValueMap value, SettingsContainer container)
             : base(name, container)
         {
-            string realValue = container.GetSetting(_name);
             _value = value;
         }
         #endregion
@@ -157,7 +156,7 @@ namespace Intel.Management.PSModule
             {
                 // A ValueMap is stored by its raw Value and replaces the cached map, mapping table
                 // included.
-                c.SetSetting(_name, (values as ValueMap).Value.ToString());
+                c.SetSetting(_name, (values as ValueMap).Value);
                 _value = values as ValueMap;
             }
             else
@@ -278,7 +277,6 @@ namespace Intel.Management.PSModule
             {
                 // A single string is stored as a one-element array.
                 vals = new string[] { values as string };
-                vals[0] = values.ToString();
             }
             else if (values is object[])
             {

@@ -789,7 +789,7 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
                         break;
                     case FileSystemCmdletProviderEncoding.UTF7:
                         nextLine = System.Text.Encoding.UTF7.GetBytes(_params.Delimiter);
@@ -800,7 +800,7 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
                         break;
                     case FileSystemCmdletProviderEncoding.BigEndianUnicode:
                         nextLine = System.Text.Encoding.BigEndianUnicode.GetBytes(_params.Delimiter);
@@ -811,8 +811,8 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated 2x for wide characters
-                        _stream.WriteByte((byte)0);
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
+                        _stream.WriteByte(0);
                         break;
                     case FileSystemCmdletProviderEncoding.String:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
@@ -825,8 +825,8 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated 2x for wide characters
-                        _stream.WriteByte((byte)0);
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
+                        _stream.WriteByte(0);
                         break;
                     case FileSystemCmdletProviderEncoding.Unicode:
                         nextLine = System.Text.Encoding.Unicode.GetBytes(_params.Delimiter);
@@ -837,8 +837,8 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated 2x for wide characters
-                        _stream.WriteByte((byte)0);
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
+                        _stream.WriteByte(0);
                         break;
                     case FileSystemCmdletProviderEncoding.UTF8:
                         nextLine = System.Text.Encoding.UTF8.GetBytes(_params.Delimiter);
@@ -849,7 +849,7 @@ namespace Intel.Management.PSModule.Amt
                             _stream.Write(nextLine, 0, nextLine.Length);
                         }
                         // Null terminated
-                        _stream.WriteByte((byte)0);
+                        _stream.WriteByte(0);
                         break;
                 }
 
@@ -1316,10 +1316,10 @@ namespace Intel.Management.PSModule.Amt
 
             // The children array is replaced rather than changed in place.
             List<DriveItem> tempItems = new List<DriveItem>(this._items);
-            DriveItem sessionItem = new Session(stgManager, name, this);
+            Session sessionItem = new Session(stgManager, name, this);
             tempItems.Add(sessionItem);
             _items = tempItems.ToArray();
-            stgManager.SessionItem = sessionItem as Session;
+            stgManager.SessionItem = sessionItem;
             return sessionItem;
         }
         public override object NewItemDynamicParameters(string itemTypeName, object newItemValue)
@@ -1336,7 +1336,6 @@ namespace Intel.Management.PSModule.Amt
             vendor = string.Empty;
             appName = string.Empty;
             entName = string.Empty;
-            string subName = string.Empty;
 
             char[] chrPath = new char[] { '\\', '/' };
 

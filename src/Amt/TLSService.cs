@@ -244,7 +244,7 @@ namespace Intel.Management.PSModule.Amt
 
             public override Object GetReturnObject()
             {
-                return new CertificateItem((_value as DeviceCertificate));
+                return new CertificateItem(_value as DeviceCertificate);
             }
         }
 

@@ -182,12 +182,6 @@ namespace Intel.Management.PSModule.Amt
                         _settingsObj.GetProperty("PermanentAddress").ToString(), this));
                 }
 
-
-                // This reference is overwritten on the next line before any use, so it has no
-                // effect on what is listed.
-                _refToSettings = wsmanConnection.NewReference("CIM_WiFiPort");
-                _refToSettings.AddSelector("DeviceID", _name);
-
                 _refToSettings = wsmanConnection.NewReference("CIM_WiFiPortCapabilities");
                 _refToSettings.AddSelector("InstanceID", "Intel(r) AMT:WiFi Port 0 Capabilities");
                 _settingsObj = _refToSettings.Get();
@@ -397,8 +391,8 @@ namespace Intel.Management.PSModule.Amt
                 encryptionValue.Value = encryptionValue.GetValueFromString(profile.EncryptionMethod);
                 authValue.Value = authValue.GetValueFromString(profile.AuthenticationMethod);
 
-                baseSetting.SetProperty("EncryptionMethod", encryptionValue.Value.ToString());
-                baseSetting.SetProperty("AuthenticationMethod", authValue.Value.ToString());
+                baseSetting.SetProperty("EncryptionMethod", encryptionValue.Value);
+                baseSetting.SetProperty("AuthenticationMethod", authValue.Value);
 
                 // Codes 4 and 6 take a pre-shared key. A raw PSK and a passphrase are each sent
                 // only when they are non-empty.
@@ -425,7 +419,7 @@ namespace Intel.Management.PSModule.Amt
                     ValueMap authProtocolValue = ValueMap.Create("1",WirelessProfile.IEEESettings.SupportedAuthenticationProtocols);
                     authProtocolValue.Value = authProtocolValue.GetValueFromString(profile.IEEE.AuthenticationProtocol);
                     ieeeSettings.SetProperty("AuthenticationProtocol",
-                       authProtocolValue.Value.ToString());
+                       authProtocolValue.Value);
 
                     if (profile.IEEE.ClientCredential != null)
                     {
@@ -451,7 +445,7 @@ namespace Intel.Management.PSModule.Amt
                         serverCertValue.Value = serverCertValue.GetValueFromString(profile.IEEE.ServerCertificateNameComparison);
 
                         ieeeSettings.SetProperty("ServerCertificateNameComparison",
-                            serverCertValue.Value.ToString());
+                            serverCertValue.Value);
                     }
                     if (profile.IEEE.Username != null)
                     {
@@ -638,10 +632,9 @@ namespace Intel.Management.PSModule.Amt
                 if (valueObj is WirelessProfile)
                 {
                     Profiles parent = _parent as Profiles;
-                    WirelessProfile temp = valueObj as WirelessProfile;
                     // The update is sent using the InstanceID carried by the supplied object, and
                     // this node's stored value is not replaced.
-                    parent.SaveProfile(temp, false);
+                    parent.SaveProfile(valueObj as WirelessProfile, false);
                     return;
                 }
                 throw new PSArgumentException();
