@@ -6,11 +6,9 @@ namespace Intel.Management.PSModule.Amt {
 
     /// <summary>
     /// 802.1x authentication protocol values.
+    /// Values are explicit, so reordering members keeps their numeric codes intact.
     /// </summary>
     public enum AuthenticationProtocol : int {
-        /// <summary>
-        /// Values are explicit, so reordering members keeps their numeric codes intact.
-        /// </summary>
         TLS = 0,
         TTLS_MSCHAPv2 = 1,
         PEAP_MSCHAPv2 = 2,

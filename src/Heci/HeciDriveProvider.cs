@@ -10,7 +10,7 @@ namespace Intel.Management.PSModule.Heci
 {
     #region DriveProvider
     /// <summary>
-    /// Backing mde. provides access to amt settings like a file system.
+    /// Provides access to AMT settings like a file system.
     /// </summary>
     [CmdletProvider("Heci", ProviderCapabilities.Credentials)]
     public class HeciDriveProvider : DriveProvider
