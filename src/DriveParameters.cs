@@ -156,7 +156,7 @@ namespace Intel.Management.PSModule
             {
                 // A ValueMap is stored by its raw Value and replaces the cached map, mapping table
                 // included.
-                c.SetSetting(_name, (values as ValueMap).Value);
+                c.SetSetting(_name, (values as ValueMap).Value.ToString());
                 _value = values as ValueMap;
             }
             else
